@@ -1,5 +1,7 @@
 namespace MauiOrder
 {
+    public enum BarcodeType { Unknown, Location, SangCode, BarCode, Invoice }
+
     public static class BarcodeParser
     {
         public static BarcodeType Parse(string barcode)

@@ -15,6 +15,10 @@ using Timer = System.Timers.Timer;
 
 namespace MauiOrder
 {
+    public delegate void MsgEventHandler(string gu, string msg);
+    public delegate void DataEventHandler(object? sender, byte[] bb);
+    public delegate void ErrEventHandler(object? sender, string errNo, string errName);
+
     public class CalrirenClient
     {
         public int _mode = 0;

@@ -23,7 +23,7 @@ namespace MauiOrder
         private byte[] _byteBuffer = Array.Empty<byte>();
         public Client(string ip, string port)
         {
-            _sPassword = Calriren.FromBase64("<SHARED_KEY_BASE64>");
+            _sPassword = Calriren.FromBase64("MQAyADMANAA=");
             _mClient = new CalrirenClient();
             _mClient.DataEvent += TcpClient_Data;
             _mClient.ErrEvent += TcpClient_Err;

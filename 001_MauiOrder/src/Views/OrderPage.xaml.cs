@@ -3,7 +3,6 @@
  * column count from page width, and pairs the view model's message registration on appearing with
  * cleanup on disappearing.
  */
-using MauiOrder.Models;
 using MauiOrder.ViewModels;
 
 namespace MauiOrder.Views;

@@ -16,7 +16,11 @@ public partial class SettingsPage : ContentPage
         InitializeComponent();
         // Every binding in the page resolves against the supplied view model.
         BindingContext = vm;
+        BleDeviceList.ItemTemplate = CreateDeviceItemTemplate();
     }
+
+    async void OnBackClicked(object sender, EventArgs e)
+        => await Shell.Current.GoToAsync("..");
 
     /// <summary>
     /// The factory runs once per displayed item, so each row gets its own controls; bindings use
