@@ -160,6 +160,14 @@ namespace MauiOrder.ViewModels
 
         public async Task AutoConnectAsync()
         {
+            // 저장된 BLE 스캐너가 있으면 시작 시 자동 연결
+            if (string.IsNullOrEmpty(BleDeviceMac))
+            {
+                Calriren.Log("BLE 자동 연결: 저장된 장치 없음");
+                return;
+            }
+            await BleConnectTestAsync();
+            Calriren.Log($"BLE 자동 연결 ({BleDeviceMac}): {BleStatus}");
         }
 
         // ── 서버 연결 테스트 ──────────────────────────────

@@ -1,0 +1,263 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using CommunityToolkit.Mvvm.Messaging;
+using MauiOrder.Services;
+using MauiOrder.ViewModels;
+using MauiOrder.Views;
+using Microsoft.Extensions.DependencyInjection;
+using SkiaSharp;
+using Xunit;
+
+namespace MauiOrder.Tests;
+
+// Job 13: the settings screen.
+public class SettingsTests
+{
+    private static async Task<(AppSession, SettingsViewModel)> OpenSettings()
+    {
+        var s = await AppSession.StartAsync();
+        await s.Run(() => Lorroren.SetCalriren("DATABASE", "USER", "kim"));
+        await s.Press("설정");
+        await s.Until(() => s.CurrentPage is SettingsPage);
+        return (s, await s.Run(() => (SettingsViewModel)s.CurrentPage.BindingContext));
+    }
+
+    [Fact]
+    public async Task Save_StoresValuesRebuildsClientOnNewAddressAndGoesBack()
+    {
+        var (s, vm) = await OpenSettings();
+        await using var _ = s;
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var oldClient = Calriren.client;
+
+        Assert.Equal("kim", vm.DefaultUser);
+        Assert.Equal("127.0.0.1", vm.ServerIp);
+        await s.Run(() => { vm.ServerPort = port.ToString(); vm.DefaultStorage = "7"; });
+        await s.Run(() => vm.SaveCommand.ExecuteAsync(null));
+
+        Assert.Equal(port.ToString(), Lorroren.GetCalriren("TCP-SERVER", "PORT", ""));
+        Assert.Equal("7", Lorroren.GetCalriren("DATABASE", "Storage", ""));
+        Assert.NotSame(oldClient, Calriren.client);
+        using var accepted = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        await s.Until(() => s.CurrentPage is LoginPage);
+    }
+
+    [Fact]
+    public async Task ConnectionTest_ReportsSuccessAndFailure()
+    {
+        var (s, vm) = await OpenSettings();
+        await using var _ = s;
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        await s.Run(() => vm.ServerPort = port.ToString());
+        await s.Run(() => vm.TestConnectionCommand.ExecuteAsync(null));
+        Assert.StartsWith("✅ 연결 성공", vm.ConnectionStatus);
+
+        listener.Stop();
+        await s.Run(() => vm.TestConnectionCommand.ExecuteAsync(null));
+        Assert.StartsWith("❌ 연결 실패", vm.ConnectionStatus);
+    }
+
+    [Fact]
+    public async Task BleCommands_AnswerThatBleIsAndroidOnly()
+    {
+        var (s, vm) = await OpenSettings();
+        await using var _ = s;
+        await s.Run(() => vm.BleScanCommand.ExecuteAsync(null));
+        Assert.Contains("Android에서만", vm.BleStatus);
+        await s.Run(() => vm.BleDisconnectCommand.Execute(null));
+        Assert.Equal("🔴 BLE 연결 해제됨", vm.BleStatus);
+    }
+
+    /// <summary>A feed on loopback serving update.json and one package.</summary>
+
+    private sealed class Feed : IDisposable
+    {
+        private readonly HttpListener _http = new();
+        public readonly byte[] Package = RandomNumberGenerator.GetBytes(200_000);
+        public string Json = "";
+        public string Url { get; }
+
+        public Feed()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = $"http://127.0.0.1:{port}/";
+            _http.Prefixes.Add(Url);
+            _http.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_http.IsListening)
+                {
+                    var ctx = await _http.GetContextAsync();
+                    byte[] body = ctx.Request.Url!.AbsolutePath == "/update.json"
+                        ? System.Text.Encoding.UTF8.GetBytes(Json) : Package;
+                    ctx.Response.ContentLength64 = body.Length;
+                    await ctx.Response.OutputStream.WriteAsync(body);
+                    ctx.Response.Close();
+                }
+            });
+        }
+
+        public string Sha => Convert.ToHexString(SHA256.HashData(Package));
+        public void Dispose() => _http.Close();
+    }
+
+    private static async Task<string> CheckUpdate(Feed feed, string version, string sha, bool withUpdater)
+    {
+        string updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MauiOrder.WinUpdate.exe");
+        string argsFile = Path.Combine(Path.GetTempPath(), "updater-args-" + Guid.NewGuid().ToString("N"));
+        feed.Json = $$"""{"version":"{{version}}","releaseNotes":"고침","packageId":"pkg.zip","sha256":"{{sha}}"}""";
+        if (withUpdater)
+        {
+            File.WriteAllText(updater, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{argsFile}'\n");
+            File.SetUnixFileMode(updater, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        try
+        {
+            var (s, vm) = await OpenSettings();
+            await using var _ = s;
+            await s.Run(() => Lorroren.SetCalriren("UPDATE", "URL", feed.Url));
+            s.Answers.Enqueue(true);
+            await s.Run(() => vm.CheckUpdateCommand.ExecuteAsync(null));
+            if (!withUpdater || vm.UpdateMessage.Length > 0) return vm.UpdateMessage;
+
+            await s.Host.Quitted.WaitAsync(TimeSpan.FromSeconds(10));
+            string package = Path.Combine(s.DataDir, "cache", "pkg.zip");
+            Assert.Equal(feed.Package, File.ReadAllBytes(package));
+            for (int i = 0; i < 100 && !File.Exists(argsFile); i++) await Task.Delay(50);
+            var args = File.ReadAllLines(argsFile);
+            Assert.Equal(package, args[0]);
+            Assert.Equal("MauiOrder.WinUI.exe", args[2]);
+            Assert.Equal(Environment.ProcessId.ToString(), args[3]);
+            return "started";
+        }
+        finally
+        {
+            File.Delete(updater);
+            File.Delete(argsFile);
+        }
+    }
+
+    [Fact]
+    public async Task UpdateCheck_LatestNewerWithoutUpdaterAndStartedUpdater()
+    {
+        using var feed = new Feed();
+        Assert.Equal("✅ 최신 버전입니다.", await CheckUpdate(feed, "1.0.0", feed.Sha, false));
+        Assert.Equal("❌ 업데이터 파일이 없습니다.", await CheckUpdate(feed, "9.1", feed.Sha, false));
+        Assert.Equal("started", await CheckUpdate(feed, "9.1", feed.Sha, true));
+    }
+
+    [Fact]
+    public async Task UpdateCheck_WrongSha256_ShowsError()
+    {
+        using var feed = new Feed();
+        string message = await CheckUpdate(feed, "9.1", new string('0', 64), true);
+        Assert.StartsWith("오류:", message);
+    }
+}
+
+// Job 14: the crop screen.
+public class CropTests
+{
+    private static async Task<string?> Crop(string button)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "crop-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string source = Path.Combine(dir, "photo.jpg");
+        using (var bmp = new SKBitmap(1600, 1200))
+        {
+            using (var canvas = new SKCanvas(bmp)) canvas.Clear(SKColors.Orange);
+            File.WriteAllBytes(source, bmp.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
+        }
+        CropNavigationData.SourcePath = source;
+        CropNavigationData.TargetPath = Path.Combine(dir, "out", "s00001_1.jpg");
+
+        await using var s = await AppSession.StartAsync();
+        var results = new List<string?>();
+        var recipient = new object();
+        WeakReferenceMessenger.Default.Register<CropResultMessage>(recipient, (_, m) => results.Add(m.Value));
+        try
+        {
+            await s.GoTo<CropPage>("CropPage");
+            for (int i = 0; i < 100 && results.Count == 0; i++)
+            {
+                await s.Press(button);
+                await Task.Delay(100);
+            }
+            await s.Until(() => s.CurrentPage is LoginPage);
+            return Assert.Single(results);
+        }
+        finally { WeakReferenceMessenger.Default.Unregister<CropResultMessage>(recipient); }
+    }
+
+    [Fact]
+    public async Task Confirm_Writes600x450JpegAndSendsItsPath()
+    {
+        string? path = await Crop("확인");
+        Assert.Equal(CropNavigationData.TargetPath, path);
+        using var saved = SKBitmap.Decode(path);
+        Assert.Equal((600, 450), (saved.Width, saved.Height));
+        Assert.Equal(SKEncodedImageFormat.Jpeg, SKCodec.Create(path).EncodedFormat);
+    }
+
+    [Fact]
+    public async Task Cancel_SendsNull() => Assert.Null(await Crop("취소"));
+}
+
+// Job 17: the Windows head's scanner service, as MauiProgram registers it.
+public class ScannerServiceTests
+{
+    [Fact]
+    public async Task ConnectScanAndDisconnect()
+    {
+        await using var s = await AppSession.StartAsync();
+        var scanner = (MauiOrder.WinUI.HidBarcodeScannerService)
+            s.Host.MauiApp.Services.GetRequiredService<IBarcodeScannerService>();
+        Assert.Same(scanner, s.Host.MauiApp.Services.GetRequiredService<IBarcodeScannerService>());
+        var states = new List<bool>();
+        var scans = new List<string>();
+        scanner.ConnectionChanged += states.Add;
+        scanner.BarcodeReceived += scans.Add;
+
+        await scanner.ConnectAsync();
+        scanner.OnBarcodeScanned("  12345\r\n");
+        scanner.OnBarcodeScanned(" \t ");
+        scanner.OnBarcodeScanned(null!);
+        await scanner.DisconnectAsync();
+
+        Assert.Equal(new[] { true, false }, states);
+        Assert.Equal(new[] { "12345" }, scans);
+        Assert.False(scanner.IsConnected);
+    }
+}
+
+// Job 18: going to sleep runs the BLE disconnect command.
+public class SleepTests
+{
+    [Fact]
+    public async Task Sleep_DisconnectsTheBleScanner()
+    {
+        await using var s = await AppSession.StartAsync();
+        var states = new List<bool>();
+        BleScannerHub.ConnectionChanged += states.Add;
+        try
+        {
+            await s.Run(() => BleScannerHub.NotifyConnected("BizOne", "AA:BB"));
+            await s.Until(() => states.Count == 1);
+            await s.Host.SleepAsync();
+            await s.Until(() => states.Count == 2);
+            Assert.Equal(new[] { true, false }, states);
+            Assert.False(BleScannerHub.IsConnected);
+        }
+        finally { BleScannerHub.ConnectionChanged -= states.Add; }
+    }
+}
