@@ -143,7 +143,7 @@ public sealed class LinuxHost
 
     private Task<bool> ShowAlert(Page page, AlertArguments args)
     {
-        Alerts.Add(args);
+        lock (Alerts) Alerts.Add(args);
         bool answer = AlertAnswer(args);
         Output($"[alert] {args.Title}: {args.Message} [{args.Accept}/{args.Cancel}] → " +
                (answer ? args.Accept : args.Cancel));

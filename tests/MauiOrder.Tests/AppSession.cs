@@ -32,6 +32,14 @@ public sealed class AppSession : IAsyncDisposable
         return session;
     }
 
+    /// <summary>The app on a data folder that points it at this port on this machine.</summary>
+    public static Task<AppSession> StartAsync(int port) => StartAsync(dir =>
+    {
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "preferences.json"),
+            $$"""{"calriren_TCP-SERVER_IP":"127.0.0.1","calriren_TCP-SERVER_PORT":"{{port}}"}""");
+    });
+
     public Page CurrentPage => Host.Shell.CurrentPage;
     public string Route => Host.Shell.CurrentState.Location.ToString();
     public IReadOnlyList<AlertArguments> Alerts => Host.Alerts;
@@ -60,11 +68,19 @@ public sealed class AppSession : IAsyncDisposable
         return await Run(() => (TPage)CurrentPage);
     }
 
+    private int _alertsRead;
+
+    /// <summary>The first alert not yet read, waiting for it if need be.</summary>
     public async Task<AlertArguments> NextAlert(int seconds = 10)
     {
-        int seen = await Run(() => Alerts.Count);
-        await Until(() => Alerts.Count > seen, seconds);
-        return await Run(() => Alerts[seen]);
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            lock (Alerts)
+                if (Alerts.Count > _alertsRead) return Alerts[_alertsRead++];
+            if (DateTime.UtcNow > end) throw new TimeoutException("no alert");
+            await Task.Delay(25);
+        }
     }
 
     /// <summary>The page's views of type T (in visual-tree order) that match.</summary>

@@ -1,0 +1,55 @@
+using MauiOrder.ViewModels;
+using OrderServer;
+
+namespace MauiOrder.Tests;
+
+/// <summary>
+/// The order server's stand-in in-process on a free loopback port with a fresh data folder, the
+/// app started against it, and a user of the test's own logged in.
+/// </summary>
+public sealed class ServerFixture : IAsyncDisposable
+{
+    public Server Server { get; }
+    public List<string> ServerLog { get; } = new();
+    public AppSession App { get; private set; } = null!;
+
+    private ServerFixture(Server server) => Server = server;
+
+    public static async Task<ServerFixture> StartAsync(bool login = true)
+    {
+        var fx = new ServerFixture(null!);
+        string dir = Path.Combine(Path.GetTempPath(), "mauiorder-server", Guid.NewGuid().ToString("N"));
+        var server = Server.Start(dir, 0, line => { lock (fx.ServerLog) fx.ServerLog.Add(line); });
+        fx = new ServerFixture(server);
+        server.Log = line => { lock (fx.ServerLog) fx.ServerLog.Add(line); };
+        server.Execute("insert into users values (71, 'lee', 'pw1', '이순신', 'B')");
+        server.Execute("insert into company values (3, '삼상사')");
+        server.Execute("insert into storage values (4, '사창고')");
+        fx.App = await AppSession.StartAsync(server.Port);
+        await fx.App.Until(() => Calriren.client.IsConnected);
+        if (login)
+        {
+            await fx.LoginAsync("lee", "pw1");
+            await fx.App.Until(() => fx.App.CurrentPage is MauiOrder.Views.MainPage);
+        }
+        return fx;
+    }
+
+    public async Task LoginAsync(string user, string password)
+    {
+        var vm = await App.Run(() => (LoginViewModel)App.CurrentPage.BindingContext);
+        await App.Run(() => { vm.UserId = user; vm.Password = password; vm.Company = "3"; vm.Storage = "4"; });
+        await App.Press("로그인");
+    }
+
+    public bool Logged(string text)
+    {
+        lock (ServerLog) return ServerLog.Any(l => l.Contains(text));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await App.DisposeAsync();
+        await Server.DisposeAsync();
+    }
+}
