@@ -20,6 +20,9 @@ public partial class OrderProductPage : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
+        // Cleanup unregisters on every disappearance, so coming back from SangPage or CropPage
+        // must register again.
+        _vm.RegisterMsg();
         Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(300), () =>
             BarcodeEntry.Focus());
     }

@@ -78,6 +78,8 @@ public partial class OrderStoragePage : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
+        // Cleanup unregisters on every disappearance, so each appearance registers again.
+        _vm.RegisterMsg();
         _vm.PropertyChanged += OnVmPropertyChanged;
         _vm.MapPointChanged += OnMapPointChanged;
         BleScannerHub.BarcodeReceived += OnBleBarcode;

@@ -59,6 +59,9 @@ public partial class SangPage : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
+        // Cleanup unregisters on every disappearance (CropPage is pushed over this page), so each
+        // appearance registers again.
+        _vm.RegisterMsg();
         if (DeviceInfo.Platform == DevicePlatform.WinUI)
         {
             // 두 컨테이너 중 하나만 보이므로, 활성화된 것에 마우스 휠 핸들러 부착
