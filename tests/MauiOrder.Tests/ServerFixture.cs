@@ -42,6 +42,35 @@ public sealed class ServerFixture : IAsyncDisposable
         await App.Press("로그인");
     }
 
+    /// <summary>Opens a page as the shell does and hands back its view model.</summary>
+    public async Task<T> Open<T>(string route) where T : class
+    {
+        await App.Run(() => Shell.Current.GoToAsync(route));
+        await App.Until(() => App.CurrentPage?.BindingContext is T);
+        await App.Host.LayoutAsync();
+        return await App.Run(() => (T)App.CurrentPage.BindingContext);
+    }
+
+    /// <summary>Types into the page's entry (the first with that placeholder) and presses Enter.</summary>
+    public Task Enter(string placeholder, string text) => App.Run(() =>
+    {
+        var entry = AppSession.Views<Entry>(App.CurrentPage, e => e.Placeholder == placeholder).First();
+        entry.Text = text;
+        ((IEntryController)entry).SendCompleted();
+    });
+
+    /// <summary>The texts of the labels an item template shows for this row.</summary>
+    public Task<List<string>> TemplateTexts(object row) => App.Run(() =>
+    {
+        var list = AppSession.Views<CollectionView>(App.CurrentPage, c => c.ItemsSource is System.Collections.IEnumerable items
+            && items.Cast<object>().Contains(row)).First();
+        var view = (View)list.ItemTemplate.CreateContent();
+        view.BindingContext = row;
+        return AppSession.Views<Label>(view).Select(l => l.Text ?? "").ToList();
+    });
+
+    public object? Db(string sql) => Server.Scalar(sql);
+
     public bool Logged(string text)
     {
         lock (ServerLog) return ServerLog.Any(l => l.Contains(text));

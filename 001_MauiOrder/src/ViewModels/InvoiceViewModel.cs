@@ -160,8 +160,9 @@ namespace MauiOrder.ViewModels
             foreach (var item in EvmelioList)
             {
                 if (item.ScodeStr != bar && item.Scode.ToString() != bar) continue;
-                rtn = true; SendOSP(item, "바코드");
+                rtn = true;
                 StatusMsg = "[" + item.Sname + "]상품바코드 확인 -> " + bar;
+                SendOSP(item, "바코드");
             }
             return rtn;
         }

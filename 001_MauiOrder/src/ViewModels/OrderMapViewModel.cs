@@ -165,8 +165,8 @@ public partial class OrderMapViewModel : BaseViewModel
             if (row.ScodeStr == bar || row.Scode.ToString() == bar)
             {
                 found = true;
-                SendOSP(row, "바코드");
                 StatusMsg = $"[{row.Sname}] 바코드 확인 → {bar}";
+                SendOSP(row, "바코드");
             }
         }
         return found;

@@ -361,7 +361,8 @@ public partial class OrderProductViewModel : BaseViewModel
     private void SelectProduct(ProductRow? row)
     {
         if (row == null) return;
-        RunBarcodeSearch(row.Code);
+        // 목록의 코드는 숫자 그대로 오므로 5자리로 맞춰 코드 조회
+        RunBarcodeSearch(row.Code.PadLeft(5, '0'));
     }
 
     [RelayCommand]
