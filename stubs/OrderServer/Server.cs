@@ -71,9 +71,7 @@ public sealed class Server : IAsyncDisposable
     {
         lock (_dbLock)
         {
-            using var cmd = _db.CreateCommand();
-            cmd.CommandText = sql;
-            foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            using var cmd = Command(sql, args);
             return cmd.ExecuteNonQuery();
         }
     }
@@ -83,11 +81,17 @@ public sealed class Server : IAsyncDisposable
     {
         lock (_dbLock)
         {
-            using var cmd = _db.CreateCommand();
-            cmd.CommandText = sql;
-            foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            using var cmd = Command(sql, args);
             return cmd.ExecuteScalar();
         }
+    }
+
+    private SqliteCommand Command(string sql, (string Name, object? Value)[] args)
+    {
+        var cmd = _db.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+        return cmd;
     }
 
     // ── server-started commands ─────────────────────────────
@@ -136,9 +140,7 @@ public sealed class Server : IAsyncDisposable
     {
         lock (_dbLock)
         {
-            using var cmd = _db.CreateCommand();
-            cmd.CommandText = sql;
-            foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            using var cmd = Command(sql, args);
             using var reader = cmd.ExecuteReader();
             var sb = new StringBuilder();
             sb.AppendJoin(cx2, Enumerable.Range(0, reader.FieldCount).Select(reader.GetName));

@@ -32,6 +32,22 @@ public sealed class AppSession : IAsyncDisposable
         return session;
     }
 
+    /// <summary>A listener on a free loopback port.</summary>
+    public static System.Net.Sockets.TcpListener Listen(out int port)
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        return listener;
+    }
+
+    /// <summary>A loopback port that nothing listens on.</summary>
+    public static int FreePort()
+    {
+        Listen(out int port).Stop();
+        return port;
+    }
+
     /// <summary>The app on a data folder that points it at this port on this machine.</summary>
     public static Task<AppSession> StartAsync(int port) => StartAsync(dir =>
     {

@@ -29,9 +29,7 @@ public class SettingsTests
     {
         var (s, vm) = await OpenSettings();
         await using var _ = s;
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using var listener = AppSession.Listen(out int port);
         var oldClient = Calriren.client;
 
         Assert.Equal("kim", vm.DefaultUser);
@@ -51,9 +49,7 @@ public class SettingsTests
     {
         var (s, vm) = await OpenSettings();
         await using var _ = s;
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using var listener = AppSession.Listen(out int port);
 
         await s.Run(() => vm.ServerPort = port.ToString());
         await s.Run(() => vm.TestConnectionCommand.ExecuteAsync(null));
@@ -86,11 +82,7 @@ public class SettingsTests
 
         public Feed()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}/";
+            Url = $"http://127.0.0.1:{AppSession.FreePort()}/";
             _http.Prefixes.Add(Url);
             _http.Start();
             _ = Task.Run(async () =>

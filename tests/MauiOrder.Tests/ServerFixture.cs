@@ -10,18 +10,17 @@ namespace MauiOrder.Tests;
 public sealed class ServerFixture : IAsyncDisposable
 {
     public Server Server { get; }
-    public List<string> ServerLog { get; } = new();
+    public List<string> ServerLog { get; }
     public AppSession App { get; private set; } = null!;
 
-    private ServerFixture(Server server) => Server = server;
+    private ServerFixture(Server server, List<string> log) => (Server, ServerLog) = (server, log);
 
     public static async Task<ServerFixture> StartAsync(bool login = true)
     {
-        var fx = new ServerFixture(null!);
         string dir = Path.Combine(Path.GetTempPath(), "mauiorder-server", Guid.NewGuid().ToString("N"));
-        var server = Server.Start(dir, 0, line => { lock (fx.ServerLog) fx.ServerLog.Add(line); });
-        fx = new ServerFixture(server);
-        server.Log = line => { lock (fx.ServerLog) fx.ServerLog.Add(line); };
+        var log = new List<string>();
+        var server = Server.Start(dir, 0, line => { lock (log) log.Add(line); });
+        var fx = new ServerFixture(server, log);
         server.Execute("insert into users values (71, 'lee', 'pw1', '이순신', 'B')");
         server.Execute("insert into company values (3, '삼상사')");
         server.Execute("insert into storage values (4, '사창고')");
@@ -80,5 +79,6 @@ public sealed class ServerFixture : IAsyncDisposable
     {
         await App.DisposeAsync();
         await Server.DisposeAsync();
+        try { Directory.Delete(Server.DataDir, true); } catch { }
     }
 }

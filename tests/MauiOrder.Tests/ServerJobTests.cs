@@ -30,11 +30,7 @@ public class LoginTests
     [Fact]
     public async Task Login_WithoutServer_Alert()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        int closedPort = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        await using var s = await AppSession.StartAsync(closedPort);
+        await using var s = await AppSession.StartAsync(AppSession.FreePort());
         var vm = await s.Run(() => (LoginViewModel)s.CurrentPage.BindingContext);
         await s.Run(() => { vm.UserId = "lee"; vm.Password = "pw1"; });
         await s.Press("로그인");
