@@ -8,6 +8,8 @@ using MauiOrder.ViewModels;
 using MauiOrder.Views;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
+using SkiaSharp.Views.Maui;
+using SkiaSharp.Views.Maui.Controls;
 using Xunit;
 
 namespace MauiOrder.Tests;
@@ -160,14 +162,20 @@ public class SettingsTests
 // Job 14: the crop screen.
 public class CropTests
 {
-    private static async Task<string?> Crop(string button)
+    /// <summary>Crops a 1600×1200 photo, orange on the left half and blue on the right.</summary>
+    private static async Task<string?> Crop(string button, Action<SKCanvasView>? touch = null)
     {
         string dir = Path.Combine(Path.GetTempPath(), "crop-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         string source = Path.Combine(dir, "photo.jpg");
         using (var bmp = new SKBitmap(1600, 1200))
         {
-            using (var canvas = new SKCanvas(bmp)) canvas.Clear(SKColors.Orange);
+            using (var canvas = new SKCanvas(bmp))
+            {
+                canvas.Clear(SKColors.Blue);
+                using var paint = new SKPaint { Color = SKColors.Orange };
+                canvas.DrawRect(0, 0, 800, 1200, paint);
+            }
             File.WriteAllBytes(source, bmp.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
         }
         CropNavigationData.SourcePath = source;
@@ -179,26 +187,58 @@ public class CropTests
         WeakReferenceMessenger.Default.Register<CropResultMessage>(recipient, (_, m) => results.Add(m.Value));
         try
         {
-            await s.GoTo<CropPage>("CropPage");
-            for (int i = 0; i < 100 && results.Count == 0; i++)
+            var page = await s.GoTo<CropPage>("CropPage");
+            var view = await s.Run(() => page.FindByName<SKCanvasView>("cropCanvas"));
+            bool shown = false;
+            await s.Run(() =>
             {
-                await s.Press(button);
-                await Task.Delay(100);
-            }
-            await s.Until(() => s.CurrentPage is LoginPage);
-            return Assert.Single(results);
+                // The photo is loaded once a paint shows it (the canvas is black before).
+                view.PaintSurface += (_, e) =>
+                {
+                    using var shot = SKBitmap.FromImage(e.Surface.Snapshot());
+                    shown |= shot.GetPixel(e.Info.Width / 2, e.Info.Height / 2) != SKColors.Black;
+                };
+                view.InvalidateSurface();
+            });
+            await s.Until(() => shown);
+            if (touch != null) await s.Run(() => touch(view));
+            await s.Press(button);
+            await s.Until(() => results.Count == 1 && s.CurrentPage is LoginPage);
+            return results[0];
         }
         finally { WeakReferenceMessenger.Default.Unregister<CropResultMessage>(recipient); }
     }
 
+    private static bool IsOrange(SKColor c) => c.Red > 200 && c.Green is > 120 and < 210 && c.Blue < 80;
+
     [Fact]
-    public async Task Confirm_Writes600x450JpegAndSendsItsPath()
+    public async Task Confirm_Writes600x450JpegOfTheFrameAndSendsItsPath()
     {
         string? path = await Crop("확인");
         Assert.Equal(CropNavigationData.TargetPath, path);
         using var saved = SKBitmap.Decode(path);
         Assert.Equal((600, 450), (saved.Width, saved.Height));
         Assert.Equal(SKEncodedImageFormat.Jpeg, SKCodec.Create(path).EncodedFormat);
+        Assert.True(IsOrange(saved.GetPixel(10, 225)));
+        Assert.False(IsOrange(saved.GetPixel(590, 225)));
+    }
+
+    [Fact]
+    public async Task PinchAndDrag_MoveTheFrameOntoTheLeftHalf()
+    {
+        string? path = await Crop("확인", view =>
+        {
+            view.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Pressed, new SKPoint(400, 300)));
+            view.SendTouch(new SKTouchEventArgs(2, SKTouchAction.Pressed, new SKPoint(600, 300)));
+            view.SendTouch(new SKTouchEventArgs(2, SKTouchAction.Moved, new SKPoint(500, 300)));
+            view.SendTouch(new SKTouchEventArgs(2, SKTouchAction.Released, new SKPoint(500, 300)));
+            view.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Moved, new SKPoint(-2000, 300)));
+            view.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Released, new SKPoint(-2000, 300)));
+        });
+        using var saved = SKBitmap.Decode(path);
+        Assert.Equal((600, 450), (saved.Width, saved.Height));
+        Assert.True(IsOrange(saved.GetPixel(10, 225)));
+        Assert.True(IsOrange(saved.GetPixel(590, 225)));
     }
 
     [Fact]
