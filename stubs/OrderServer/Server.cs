@@ -159,7 +159,6 @@ public sealed class Server : IAsyncDisposable
     private static string Text(object value) => value switch
     {
         DBNull => "",
-        double d => d.ToString(CultureInfo.InvariantCulture),
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString() ?? "",
     };
