@@ -229,9 +229,13 @@ public class MapScreenTests
         Assert.Equal(("21-01-02-01", 600, 300), (glue.Bo, glue.Xx, glue.Yy));
         Assert.Contains("풀", await fx.TemplateTexts(glue));
 
+        // The order's other waybill lists its own line, and the product check marks that line.
+        await fx.Enter(entry, "777000222");
+        await fx.App.Until(() => vm.MapItems.Count == 1 && vm.No1Filter == 2);
+        glue = vm.MapItems[0];
         await fx.Enter(entry, "00012");
-        await fx.App.Until(() => Rows.Pck(fx, 2) == 2);
-        Assert.Equal((0L, 0L), (Rows.Pck(fx, 1), Rows.Pck(fx, 3)));
+        await fx.App.Until(() => Rows.Pck(fx, 3) == 2);
+        Assert.Equal((0L, 0L, 2), (Rows.Pck(fx, 1), Rows.Pck(fx, 2), glue.Pck));
 
         var page = await fx.App.Run(() => fx.App.CurrentPage);
         var marker = await fx.App.Run(() => page.FindByName<VisualElement>("MapMarker"));

@@ -406,8 +406,11 @@ public partial class OrderMapViewModel : BaseViewModel
                 // p[0] = xkey (결과 키), p[1] = no1 (출고 번호)
                 No1Filter = p.Length > 1 ? Calriren.Int32(p[1]) : -1;
                 // No1Filter is assigned first because setting Xkey reloads at once with the
-                // current filter; an unchanged Xkey raises no change, so it does not reload.
-                Xkey      = Calriren.CalrirenNull(p[0]);
+                // current filter; an unchanged Xkey (another waybill of the order shown) reloads
+                // through the same handler.
+                string xkey = Calriren.CalrirenNull(p[0]);
+                if (Xkey != xkey) Xkey = xkey;
+                else OnXkeyChanged(xkey);
                 // xkey 변경 시 OnXkeyChanged → SqlDataView 자동 호출
             }
         }
