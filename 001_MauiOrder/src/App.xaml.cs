@@ -27,7 +27,7 @@ namespace MauiOrder
 
         }
 
-        private void InitSocketClient()
+        internal void InitSocketClient()
         {
             string ip = Lorroren.GetCalriren("TCP-SERVER", "IP", "192.168.0.111");
             string port = Lorroren.GetCalriren("TCP-SERVER", "PORT", "55501");

@@ -81,9 +81,17 @@ public class MainScreenTests
 public class ServerCommandTests
 {
     [Fact]
-    public async Task End_ShowsNoticeAndQuits()
+    public async Task End_AfterSettingsSave_ShowsNoticeAndQuits()
     {
-        await using var fx = await ServerFixture.StartAsync();
+        await using var fx = await ServerFixture.StartAsync(login: false);
+        var s = fx.App;
+        // Saving the settings rebuilds the client, which must still carry the app's END handling.
+        await s.Press("설정");
+        await s.Until(() => s.CurrentPage is SettingsPage);
+        await s.Run(() => ((SettingsViewModel)s.CurrentPage.BindingContext).SaveCommand.ExecuteAsync(null));
+        await s.Until(() => s.CurrentPage is LoginPage && Calriren.client.IsConnected);
+        await fx.LoginAsync("lee", "pw1");
+        await s.Until(() => s.CurrentPage is MainPage);
         fx.Server.End();
         await fx.App.Host.Quitted.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Contains("서버 종료 명령을 수신했습니다.", fx.App.Alerts.Select(a => a.Message));

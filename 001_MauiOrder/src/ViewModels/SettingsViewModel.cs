@@ -332,9 +332,10 @@ namespace MauiOrder.ViewModels
             Lorroren.SetCalriren("BLE", "DEVICE_MAC",   SelectedBleDevice?.Id ?? BleDeviceMac);
 
             // The old shared client is closed before being replaced, so later users get a
-            // connection to the newly saved address and port.
+            // connection to the newly saved address and port; App builds it from the settings
+            // just stored, with its own END handling.
             Calriren.client?.Close();
-            Calriren.client = new Client(ServerIp, ServerPort);
+            (Application.Current as App)?.InitSocketClient();
 
             SavedMessage = "✅ 설정이 저장되었습니다.";
             // The confirmation stays visible for 1.5 seconds before the page navigates back.
