@@ -64,7 +64,7 @@ namespace MauiOrder
             => Convert.IsDBNull(obj) ? 0.0 : Convert.ToDouble(obj);
 
         public static decimal ToDecimal(object obj)
-            => Convert.IsDBNull(obj) ? 0m : Convert.ToDecimal(obj);
+            => Convert.IsDBNull(obj) || obj.ToString() == "" ? 0m : Convert.ToDecimal(obj);
 
         public static string NumStr(object obj)
             => Convert.IsDBNull(obj)

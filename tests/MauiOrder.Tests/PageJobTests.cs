@@ -205,6 +205,11 @@ public class StorageScreenTests
         await fx.App.Until(() => (string?)fx.Db("select cbo from sangc where scode = 12") == "");
         Assert.Single(vm.Items);
 
+        // A product with no stock row in this storage is listed with no stock.
+        fx.Server.Execute("insert into sang (scode, sname) values (13, '끈')");
+        await fx.Enter(entry, "00013");
+        await fx.App.Until(() => vm.Items.Any(r => r.Scode == 13 && r.Cjg == 0));
+
         await fx.App.Run(() => vm.ReloadMapCommand.Execute(null));
         Assert.False(vm.HasMapImage);
         await fx.App.Until(() => vm.HasMapImage && vm.StatusMsg == "지도 로드 완료: map11.jpg");
@@ -308,14 +313,14 @@ public class StockScreenTests
         await fx.App.Until(() => vm.StatusMsg == "상품 존재 안함: 99999");
         Assert.Equal("가위", vm.Sname);
 
-        foreach (var key in new[] { "1", "2", ".", "5", "+10", "-" })
+        foreach (var key in new[] { "+10", "2", ".", "5", "-" })
             await fx.App.Run(() => vm.KeypadCommand.Execute(key));
-        Assert.Equal("21.5", vm.JegInput);
+        Assert.Equal("101.5", vm.JegInput);
 
         fx.App.Answers.Enqueue(true);
         await fx.App.Run(() => vm.SubmitJegCommand.ExecuteAsync(null));
-        await fx.App.Until(() => vm.Cjg == "21.5");
-        Assert.Equal(21.5, (double)fx.Db("select cjg from sangc where scode = 11 and cno = 4")!);
+        await fx.App.Until(() => vm.Cjg == "101.5");
+        Assert.Equal(101.5, (double)fx.Db("select cjg from sangc where scode = 11 and cno = 4")!);
     }
 
     [Fact]
