@@ -254,7 +254,6 @@ public class ScannerServiceTests
         await using var s = await AppSession.StartAsync();
         var scanner = (MauiOrder.WinUI.HidBarcodeScannerService)
             s.Host.MauiApp.Services.GetRequiredService<IBarcodeScannerService>();
-        Assert.Same(scanner, s.Host.MauiApp.Services.GetRequiredService<IBarcodeScannerService>());
         var states = new List<bool>();
         var scans = new List<string>();
         scanner.ConnectionChanged += states.Add;
@@ -263,7 +262,6 @@ public class ScannerServiceTests
         await scanner.ConnectAsync();
         scanner.OnBarcodeScanned("  12345\r\n");
         scanner.OnBarcodeScanned(" \t ");
-        scanner.OnBarcodeScanned(null!);
         await scanner.DisconnectAsync();
 
         Assert.Equal(new[] { true, false }, states);

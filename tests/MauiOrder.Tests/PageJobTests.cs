@@ -13,9 +13,9 @@ internal static class Rows
         var db = fx.Server;
         db.Execute("insert into sag1 values ('Q1', '시험')");
         db.Execute("insert into gere values (32, '쿠팡')");
-        db.Execute($"insert into ord values ('T1', 1, '{day} 09:00', '장보고', '010', '왕건', '011', '해남', 32, '빠른배송')");
-        db.Execute($"insert into ordbg values (1, 'Q1', 'T1', '{day}', '777000111', 2, '', '', '', '')");
-        db.Execute($"insert into ordbg values (2, 'Q1', 'T1', '{day}', '777000222', 1, '', '', '', '')");
+        db.Execute("insert into ord values ('T1', 1, $day || ' 09:00', '장보고', '010', '왕건', '011', '해남', 32, '빠른배송')", ("$day", day));
+        db.Execute("insert into ordbg values (1, 'Q1', 'T1', $day, '777000111', 2, '', '', '', '')", ("$day", day));
+        db.Execute("insert into ordbg values (2, 'Q1', 'T1', $day, '777000222', 1, '', '', '', '')", ("$day", day));
         db.Execute("insert into evmelio values ('T1K', 'T1', '201', 0, 4)");
         db.Execute("insert into osp values ('T1K', 1, 11, 3, 0, 1)");
         db.Execute("insert into osp values ('T1K', 2, 12, 1, 0, 1)");
@@ -28,7 +28,7 @@ internal static class Rows
         db.Execute("insert into location values ('21-01-02-01', 11, 600, 300)");
     }
 
-    public static long Pck(ServerFixture fx, int sn) => (long)fx.Db($"select pck from osp where okey = 'T1K' and sn = {sn}")!;
+    public static long Pck(ServerFixture fx, int sn) => (long)fx.Db("select pck from osp where okey = 'T1K' and sn = $sn", ("$sn", sn))!;
 }
 
 // Job 5: orders.
@@ -40,7 +40,8 @@ public class OrderScreenTests
         await using var fx = await ServerFixture.StartAsync();
         Rows.Order(fx);
         for (int i = 0; i < 54; i++)
-            fx.Server.Execute($"insert into ord values ('P{i:00}', 1, '2031-05-06 10:{i:00}', '고객{i}', '', '수취{i}', '', '', 30, '')");
+            fx.Server.Execute("insert into ord values ('P' || $n, 1, '2031-05-06 10:' || $n, '고객' || $i, '', '수취' || $i, '', '', 30, '')",
+                ("$n", i.ToString("00")), ("$i", i));
         fx.Server.Execute("insert into ord values ('P99', 2, '2031-05-06 11:00', '취소고객', '', '', '', '', 30, '')");
         var vm = await fx.Open<OrderViewModel>("OrderPage");
         await fx.App.Until(() => vm.SaguList.Any(c => c.Display == "Q1.시험"));

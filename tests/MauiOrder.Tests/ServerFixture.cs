@@ -68,7 +68,7 @@ public sealed class ServerFixture : IAsyncDisposable
         return AppSession.Views<Label>(view).Select(l => l.Text ?? "").ToList();
     });
 
-    public object? Db(string sql) => Server.Scalar(sql);
+    public object? Db(string sql, params (string Name, object? Value)[] args) => Server.Scalar(sql, args);
 
     public bool Logged(string text)
     {

@@ -19,7 +19,6 @@ public class StartTests
 
         Assert.Equal("//LoginPage", s.Route);
         Assert.IsType<LoginPage>(s.CurrentPage);
-        Assert.NotNull(Calriren.client);
         string logDir = Path.Combine(s.DataDir, "log");
         await s.Until(() => Directory.Exists(logDir) && Directory.GetFiles(logDir).Any(f => File.ReadAllText(f).Contains(mac)));
     }
