@@ -105,7 +105,7 @@ namespace MauiOrder.ViewModels
                 cm += $" and A.sg1 = '{SqlText(Gcode)}'";
 
             cm += " group by P.okey, P.sn, P.ksc, P.psu, P.pck";
-            cm += ", A.xkey, A.sg1, A.ock, S.sname, S.kug, S.unit, C.cbo";
+            cm += ", A.xkey, A.sg1, A.ock, S.sname, S.kug, S.unit, C.cbo, C.cjg";
             cm += " order by C.cbo, P.okey;";
             if (Calriren.client?.SQL(cm, 50, "orderproduct:evmelio") == false)
                 StatusMsg = ">>> 서버 접속 안됨 <<<";

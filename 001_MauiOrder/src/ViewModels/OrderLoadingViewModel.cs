@@ -110,7 +110,7 @@ public partial class OrderLoadingViewModel : BaseViewModel
         else if (!string.IsNullOrEmpty(Gcode))
             sql += " and A.sg1 = '" + Gcode.Replace("'", "''") + "'";
         sql += " group by P.okey, P.sn, P.ksc, P.psu, P.pck";
-        sql += ", A.xkey, A.sg1, A.ock, S.sname, S.kug, S.unit, C.cbo";
+        sql += ", A.xkey, A.sg1, A.ock, S.sname, S.kug, S.unit, C.cbo, C.cjg";
         sql += " order by C.cbo, P.okey;";
         if (Calriren.client?.SQL(sql, 50, "orderLoading:evmelio") == false)
             StatusMsg = ">>> 서버 접속 안됨 <<<";

@@ -217,7 +217,7 @@ public partial class OrderMapViewModel : BaseViewModel
         // No1Filter = -1: 전체 표시, 0보다 크면 해당 번호만
         if (No1Filter > 0) sql += $" and P.no1 = {No1Filter}";
         sql += " group by P.okey, P.sn, P.ksc, P.psu, P.pck";
-        sql += ", A.xkey, A.sg1, A.ock, S.sname, S.kug, S.unit, C.cbo, L.xx, L.yy";
+        sql += ", A.xkey, A.sg1, A.ock, S.sname, S.kug, S.unit, C.cbo, L.xx, L.yy, C.cno, C.cjg, L.mcode";
         // Column order matters: ParseEvmelio reads fields by position, so fname is field 12, xx and
         // yy are 13 and 14, and mcode is 17.
         sql += " order by C.cbo, P.okey;";
