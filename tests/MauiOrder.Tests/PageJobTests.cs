@@ -56,7 +56,8 @@ public class OrderScreenTests
         await fx.App.Run(() => vm.LoadMoreCommand.Execute(null));
         await fx.App.Until(() => vm.Orders.Count == 55);
 
-        await fx.App.Run(() => { vm.SelectedSagu = vm.SaguList.First(c => c.Gcode == "Q1"); vm.SelectedDate = new DateTime(2031, 5, 5); });
+        // A day picked while the last search is still unanswered lists that day alone.
+        await fx.App.Run(() => { vm.SearchCommand.Execute(null); vm.SelectedSagu = vm.SaguList.First(c => c.Gcode == "Q1"); vm.SelectedDate = new DateTime(2031, 5, 5); });
         await fx.App.Until(() => vm.Orders.Count == 1);
         var row = vm.Orders[0];
         Assert.Equal(new[] { "장보고", "쿠팡", "주문일 2031-05-05 09:00", "수취인 왕건" },
@@ -214,6 +215,7 @@ public class StorageScreenTests
         await fx.App.Run(() => vm.ReloadMapCommand.Execute(null));
         Assert.False(vm.HasMapImage);
         await fx.App.Until(() => vm.HasMapImage && vm.StatusMsg == "지도 로드 완료: map11.jpg");
+
     }
 }
 

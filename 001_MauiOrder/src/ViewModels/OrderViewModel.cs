@@ -1,8 +1,9 @@
 /*
  * A view model that loads delivery categories and one day's orders from a remote database and
  * opens an order's invoice. Queries go out as SQL text through Calriren.client, tagged
- * "order:sagu" or "order:ord", and the replies come back later through OnMsgReceived, which sends
- * them to the matching parser. Orders are fetched 50 at a time: _offset, _isLoading and _hasMore
+ * "order:sagu" or "order:ord:<search number>", and the replies come back later through
+ * OnMsgReceived, which sends them to the matching parser and drops an order page of an earlier
+ * search. Orders are fetched 50 at a time: _offset, _isLoading and _hasMore
  * are shared between LoadPage, which sends a page request, and ParseOrders, which appends the rows
  * and advances the paging state.
  */
@@ -36,6 +37,7 @@ namespace MauiOrder.ViewModels
         int _offset = 0;
         bool _isLoading = false;
         bool _hasMore = true;
+        int _searchNo = 0;
 
         /// <summary>
         /// Registers for messages before the category query is sent, because that query's reply
@@ -58,9 +60,12 @@ namespace MauiOrder.ViewModels
         void Search()
         {
             // Resets paging so the next query starts at row 0 and the order list is rebuilt from
-            // empty.
+            // empty. A page still unanswered belongs to the earlier search, so the new query goes out
+            // at once and that page is dropped when it arrives.
             _offset = 0;
             _hasMore = true;
+            _isLoading = false;
+            _searchNo++;
             Orders.Clear();
             LoadPage();
         }
@@ -82,7 +87,7 @@ namespace MauiOrder.ViewModels
             string sql = BuildSql(_offset);
             // A result other than true, including a null client, means no query went out and no
             // reply will clear _isLoading, so it is cleared here.
-            if (Calriren.client?.SQL(sql, 0, "order:ord") != true)
+            if (Calriren.client?.SQL(sql, 0, "order:ord:" + _searchNo) != true)
             {
                 _isLoading = false;
                 StatusMsg = ">>> 서버 접속 안됨 <<<";
@@ -144,7 +149,7 @@ namespace MauiOrder.ViewModels
             {
                 var items = msg.Split(Calriren.cx);
                 // The reply must have at least five cx-separated fields: field 1 holds the tag,
-                // such as "order:ord", and fields 3 and 4 hold the count and the data.
+                // such as "order:ord:1", and fields 3 and 4 hold the count and the data.
                 if (items.Length < 5) return;
                 var parts = items[1].Split(':');
                 if (parts[0] != "order") return;
@@ -152,7 +157,10 @@ namespace MauiOrder.ViewModels
                 switch (parts[1])
                 {
                     case "sagu": ParseSagu(items[3], items[4]); break;
-                    case "ord":  ParseOrders(items[3], items[4]); break;
+                    case "ord":
+                        if (parts.Length > 2 && parts[2] == _searchNo.ToString())
+                            ParseOrders(items[3], items[4]);
+                        break;
                 }
             });
         }
