@@ -163,7 +163,7 @@ public class SettingsTests
 public class CropTests
 {
     /// <summary>Crops a 1600×1200 photo, orange on the left half and blue on the right.</summary>
-    private static async Task<string?> Crop(string button, Action<SKCanvasView>? touch = null)
+    private static async Task<string?> Crop(string button, Action<SKCanvasView>? touch = null, byte orientation = 0)
     {
         string dir = Path.Combine(Path.GetTempPath(), "crop-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -176,7 +176,12 @@ public class CropTests
                 using var paint = new SKPaint { Color = SKColors.Orange };
                 canvas.DrawRect(0, 0, 800, 1200, paint);
             }
-            File.WriteAllBytes(source, bmp.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
+            byte[] jpeg = bmp.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
+            // An Exif segment after the start marker, holding only the orientation tag.
+            if (orientation != 0)
+                jpeg = [.. jpeg[..2], 0xFF, 0xE1, 0, 34, .. "Exif\0\0II"u8, 42, 0, 8, 0, 0, 0,
+                        1, 0, 0x12, 1, 3, 0, 1, 0, 0, 0, orientation, 0, 0, 0, 0, 0, 0, 0, .. jpeg[2..]];
+            File.WriteAllBytes(source, jpeg);
         }
         CropNavigationData.SourcePath = source;
         CropNavigationData.TargetPath = Path.Combine(dir, "out", "s00001_1.jpg");
@@ -239,6 +244,15 @@ public class CropTests
         Assert.Equal((600, 450), (saved.Width, saved.Height));
         Assert.True(IsOrange(saved.GetPixel(10, 225)));
         Assert.True(IsOrange(saved.GetPixel(590, 225)));
+    }
+
+    [Fact]
+    public async Task MirroredAndTurnedPhoto_IsCroppedUpright()
+    {
+        // Exif orientation 5 (transposed): the stored photo's left half is the upright top half.
+        using var saved = SKBitmap.Decode(await Crop("확인", orientation: 5));
+        Assert.True(IsOrange(saved.GetPixel(300, 20)));
+        Assert.False(IsOrange(saved.GetPixel(300, 430)));
     }
 
     [Fact]

@@ -103,12 +103,12 @@ public partial class CropPage : ContentPage
         // bitmap is returned, so the caller keeps only the return value.
         if (origin is SKEncodedOrigin.TopLeft or SKEncodedOrigin.Default) return src; // 정상 방향 – 변경 없음
 
-        // 회전각
+        // 회전각 (mirrored origins 4, 5 and 7 turn after their flip)
         float rot = origin switch
         {
-            SKEncodedOrigin.RightTop    => 90f,
-            SKEncodedOrigin.BottomRight => 180f,
-            SKEncodedOrigin.LeftBottom  => 270f,
+            SKEncodedOrigin.RightTop    or SKEncodedOrigin.RightBottom => 90f,
+            SKEncodedOrigin.BottomRight or SKEncodedOrigin.BottomLeft  => 180f,
+            SKEncodedOrigin.LeftBottom  or SKEncodedOrigin.LeftTop     => 270f,
             _ => 0f,
         };
 
