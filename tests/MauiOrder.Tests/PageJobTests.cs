@@ -216,6 +216,11 @@ public class StorageScreenTests
         Assert.False(vm.HasMapImage);
         await fx.App.Until(() => vm.HasMapImage && vm.StatusMsg == "지도 로드 완료: map11.jpg");
 
+        // A location on another map shows that map.
+        fx.Server.Execute("insert into location values ('21-02-01-01', 12, 100, 100)");
+        File.Copy(vm.MapImagePath, Path.Combine(fx.Server.FilesDir, "map12.jpg"));
+        await fx.Enter(entry, "21020101");
+        await fx.App.Until(() => vm.HasMapImage && vm.MapImagePath.EndsWith("map12.jpg") && vm.Xx == 100);
     }
 }
 

@@ -392,9 +392,16 @@ public partial class OrderStorageViewModel : BaseViewModel
             if (col.Length < 4)
                 continue;
 
-            // The columns follow the select list: bo, mcode, xx, yy.
+            // The columns follow the select list: bo, mcode, xx, yy. A location on another map
+            // shows that map (from the local file, or downloaded).
             Xx = Calriren.Int32(col[2]);
             Yy = Calriren.Int32(col[3]);
+            int mcode = Calriren.Int32(col[1]);
+            if (mcode > 0 && mcode != MapCode)
+            {
+                MapCode = mcode;
+                TryShowLocalMap();
+            }
         }
 
         MapPointChanged?.Invoke();
