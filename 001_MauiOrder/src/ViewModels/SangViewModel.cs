@@ -3,10 +3,10 @@
  * replies come back later through OnMsgReceived, which parses them into bindable properties and
  * ImageList. Setting the "scode" query parameter starts both queries; the image reply then selects
  * the first row, which shows the local copy if present and compares its size with the server size.
- * Download and upload replies are matched by a "sang" prefix and act on the shared _iImage and
- * _iGu fields, which hold the last selected or created photo. A new photo goes from capture to a
- * temp file, the crop page and a crop result message, then to local display and an upload once the
- * client is connected.
+ * Download and upload replies are matched by a "sang" prefix and act on the file their tag names
+ * (sang:<file name>); the shared _iImage and _iGu fields hold the last selected or created photo.
+ * A new photo goes from capture to a temp file, the crop page and a crop result message, then to
+ * local display and an upload once the client is connected.
  */
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices.JavaScript;
@@ -182,18 +182,18 @@ public partial class SangViewModel : BaseViewModel
                         break;
                     }
 
-                // The file shown is whatever _iImage names when the reply arrives, read again from
-                // disk.
+                // The file shown is the one the tag names (sang:<file name>), read again from disk,
+                // even if another row was selected while it downloaded.
                 case "<down>":
                     if (msg.Split(':')[0] != "sang") break;
-                    ShowImage(_iImage);
+                    ShowImage(msg.Split(':')[1]);
                     break;
 
                 case "<up>":
                     if (msg.Split(':')[0] != "sang") break;
-                    BottomMsg = "업로드 완료: " + _iImage;
+                    BottomMsg = "업로드 완료: " + msg.Split(':')[1];
                     // 썸네일 갱신
-                    var row = ImageList.FirstOrDefault(r => r.Fname == _iImage);
+                    var row = ImageList.FirstOrDefault(r => r.Fname == msg.Split(':')[1]);
                     // The row is found by file name; nothing happens if no row matches.
                     row?.NotifyThumb();
                     break;
@@ -234,9 +234,15 @@ public partial class SangViewModel : BaseViewModel
 
     void ParseImageView(string cnt, string data)
     {
-        // Clearing the list and resetting the counter makes a reload number its rows from 1 again.
+        // Clearing the list and resetting the counter makes a reload number its rows from 1 again;
+        // a product with no photos then shows none, downloads none and gets m001 as its first.
         ImageList.Clear();
         _iNo = 0;
+        _iGu = "m000";
+        _iImage = "";
+        MainImageSource = null;
+        HasMainImage = false;
+        HasNoMainImage = true;
         var ary = data.Split(Calriren.cx3);
         for (int i = 1; i < ary.Length - 1; i++)
         {
@@ -263,9 +269,9 @@ public partial class SangViewModel : BaseViewModel
             // 첫 행 자동 선택
             if (i == 1) SelectImageRow(row);
         }
-        // This runs after the auto-selection and overrides the CanDownload value it set, so
-        // downloading starts disabled.
-        CanDownload = false;
+        // With no rows there is nothing to download; otherwise the auto-selection has set
+        // CanDownload for the first row.
+        if (ImageList.Count == 0) CanDownload = false;
         BottomMsg = $"이미지 {ImageList.Count}장";
     }
 
@@ -374,7 +380,7 @@ public partial class SangViewModel : BaseViewModel
 
         // A null client and a false result both show the not-connected message; on success nothing
         // more shows until the "<down>" reply.
-        if (!(Calriren.client?.SangDown(scode, gu, "sang:" + scode) ?? false))
+        if (!(Calriren.client?.SangDown(scode, gu, "sang:" + _iImage) ?? false))
             BottomMsg = ">>> 서버 접속 안됨 <<<";
     }
 
@@ -397,12 +403,13 @@ public partial class SangViewModel : BaseViewModel
             // A null photo means the capture was cancelled.
             if (photo == null) { StatusMsg = ""; return; }
 
-            // 다음 gu
-            int seq = int.TryParse(_iGu.Length >= 4 ? _iGu.Substring(1, 3) : "0", out var s) ? s : 0;
-            // Keeps the first letter of _iGu and adds one to its three-digit number: "m003"
+            // 다음 gu: from the highest code listed, whichever row is selected (_iGu while none is)
+            string lastGu = ImageList.Select(r => r.Gu).DefaultIfEmpty(_iGu).Max()!;
+            int seq = int.TryParse(lastGu.Length >= 4 ? lastGu.Substring(1, 3) : "0", out var s) ? s : 0;
+            // Keeps the first letter of that code and adds one to its three-digit number: "m003"
             // becomes "m004", giving "s00007_m004". A code shorter than four characters, or with a
             // non-numeric number, restarts at 001.
-            string newGu = $"{_iGu[0]}{seq + 1:D3}";
+            string newGu = $"{lastGu[0]}{seq + 1:D3}";
             string fname = $"s{IScode:00000}_{newGu}";
             string savePath = Lorroren.GetSangImagePath(fname);
             // The time down to hundredths of a second gives each capture its own temp file name.
@@ -521,9 +528,10 @@ public partial class SangViewModel : BaseViewModel
             return;
         }
 
-        // SangUp only starts the transfer; completion is reported by the "<up>" reply handler.
+        // SangUp only starts the transfer; completion is reported by the "<up>" reply handler. The
+        // photo's own code is sent, since a row selected while this waited has changed _iGu.
         bool ok = Calriren.client?.SangUp(
-            IScode, _iGu, croppedPath, fsz, "sang:" + IScode.ToString()) ?? false;
+            IScode, newGu, croppedPath, fsz, "sang:" + fname) ?? false;
 
         await MainThread.InvokeOnMainThreadAsync(() =>
             BottomMsg = ok ? "전송 중: " + fname : ">>> 서버 접속 안됨 <<<");
