@@ -119,7 +119,7 @@ public partial class OrderProductViewModel : BaseViewModel
         sql += $" where sname like '%{keyword.Replace("'", "''")}%'";
         sql += " order by scode limit 50";
 
-        bool ok = Calriren.client?.SQL(sql, 50, "product:list") != false;
+        bool ok = Calriren.client?.SQL(sql, 50, "product:list") == true;
         if (!ok) { StatusMsg = ">>> 서버 접속 안됨 <<<"; return; }
         StatusMsg = $"검색: {keyword}";
     }
@@ -137,7 +137,7 @@ public partial class OrderProductViewModel : BaseViewModel
         sql += $" where {field} = '{bar.Replace("'", "''")}'";
         sql += " limit 1";
 
-        bool ok = Calriren.client?.SQL(sql, 1, "product:barcode") != false;
+        bool ok = Calriren.client?.SQL(sql, 1, "product:barcode") == true;
         if (!ok) { StatusMsg = ">>> 서버 접속 안됨 <<<"; return; }
         StatusMsg = $"조회: {bar}";
     }

@@ -257,7 +257,7 @@ public partial class SangJegViewModel : BaseViewModel
         qq += " group by S.scode, S.sname, S.kug, S.unit, S.jum, S.bar";
         qq += ", S.bulk, S.bkx, S.bky, S.bkz, S.weight, S.bigo";
         qq += ", C.cbo, C.cjg, C.cjj";
-        if (Calriren.client?.SQL(qq, 1, "sangjeg:view") == false)
+        if (Calriren.client?.SQL(qq, 1, "sangjeg:view") != true)
         {
             Notify(">>> 서버 접속 안됨 <<<");
             return false;

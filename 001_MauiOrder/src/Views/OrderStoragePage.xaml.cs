@@ -261,6 +261,9 @@ public partial class OrderStoragePage : ContentPage
                     var id = _touches.Keys.First();
                     _touches[id] = _touches[id];
                 }
+                // Three fingers down to two: the pinch goes on from the remaining pair.
+                else if (_touches.Count == 2)
+                    SnapPinchStart();
                 break;
         }
         // SkiaSharp only keeps sending Moved and Released for a touch whose Pressed was marked

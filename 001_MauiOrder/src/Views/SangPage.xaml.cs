@@ -112,6 +112,9 @@ public partial class SangPage : ContentPage
                 // whose parameters are object; the control, event and delegate are stored as a
                 // tuple so DetachWheelEventRuntime removes exactly this handler.
                 var handler = Delegate.CreateDelegate(eventInfo.EventHandlerType!, onWheel.Target, onWheel.Method);
+                // An attach that ran after the page had already detached is removed first, so
+                // handlers never stack.
+                DetachWheelEventRuntime();
                 eventInfo.AddEventHandler(nativeControl, handler);
                 _nativeWheelHandler = (nativeControl, eventInfo, handler);
             }
