@@ -191,9 +191,10 @@ public partial class SangViewModel : BaseViewModel
 
                 case "<up>":
                     if (msg.Split(':')[0] != "sang") break;
-                    BottomMsg = "업로드 완료: " + msg.Split(':')[1];
+                    string upName = msg.Split(':')[1];
+                    BottomMsg = "업로드 완료: " + upName;
                     // 썸네일 갱신
-                    var row = ImageList.FirstOrDefault(r => r.Fname == msg.Split(':')[1]);
+                    var row = ImageList.FirstOrDefault(r => r.Fname == upName);
                     // The row is found by file name; nothing happens if no row matches.
                     row?.NotifyThumb();
                     break;
