@@ -5,8 +5,6 @@
  * to sleep triggers the BLE disconnect command.
  */
 using MauiOrder.ViewModels;
-using MauiOrder.Views;
-using System.Net.Sockets;
 
 namespace MauiOrder
 {

@@ -8,7 +8,6 @@
  */
 using Microsoft.Maui.ApplicationModel;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Timers;
 using Timer = System.Timers.Timer;

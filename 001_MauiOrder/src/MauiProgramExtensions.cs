@@ -5,10 +5,7 @@
  */
 using MauiOrder.ViewModels;
 using MauiOrder.Views;
-using Microsoft.Extensions.Logging;
 using System.Text;
-using Microsoft.Maui.Handlers;
-using Microsoft.Maui.Platform;
 using AppoMobi.Maui.Gestures;
 using SkiaSharp.Views.Maui.Controls.Hosting;
 

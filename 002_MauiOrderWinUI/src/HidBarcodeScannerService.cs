@@ -4,7 +4,6 @@
  * OnBarcodeScanned filters and trims its input before raising BarcodeReceived.
  */
 using MauiOrder.Services;
-using Microsoft.UI.Dispatching;
 
 namespace MauiOrder.WinUI;
 

@@ -2,7 +2,6 @@
  * Builds the Windows MauiApp on the shared app configuration and adds the Windows barcode service.
  */
 using MauiOrder.Services;
-using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Hosting;
 
 namespace MauiOrder.WinUI;

@@ -1,6 +1,5 @@
 /*
- * Stand-ins for the WinUI types the shared code names (OrderStoragePage's mouse-wheel zoom,
- * SangImageRow's `using WinRT`, HidBarcodeScannerService's `using Microsoft.UI.Dispatching`).
+ * Stand-ins for the WinUI types the shared code names (OrderStoragePage's mouse-wheel zoom).
  * Enough to compile on plain net10.0; no platform view here is a FrameworkElement, so nothing
  * raises them.
  */
@@ -45,14 +44,4 @@ namespace Windows.Foundation
         public double X { get; set; }
         public double Y { get; set; }
     }
-}
-
-namespace Microsoft.UI.Dispatching
-{
-    public class DispatcherQueue { }
-}
-
-namespace WinRT
-{
-    public static class CastExtensions { }
 }

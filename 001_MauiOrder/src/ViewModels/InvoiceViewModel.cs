@@ -1,6 +1,4 @@
-using MauiOrder.Views;
 using System.Collections.ObjectModel;
-using System.Timers;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;

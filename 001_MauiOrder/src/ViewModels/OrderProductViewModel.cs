@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using MauiOrder.Services;
-using SkiaSharp;
 using System.Collections.ObjectModel;
 
 namespace MauiOrder.ViewModels;

@@ -3,19 +3,12 @@
  * that Lorroren.GetSangImagePath resolves from Fname; NotifyThumb clears that cache and raises
  * change events so bindings reload.
  */
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
-using WinRT;
 namespace MauiOrder.ViewModels;
 /// <summary>
 /// 이미지 1건. FNAME(파일 키) / GU(표시용 이름).

@@ -9,14 +9,11 @@
  * local display and an upload once the client is connected.
  */
 using System.Collections.ObjectModel;
-using System.Runtime.InteropServices.JavaScript;
-using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Media;
-using Microsoft.Maui.Platform;
 using Microsoft.Maui.Storage;
 
 namespace MauiOrder.ViewModels;

@@ -7,7 +7,6 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
 using MauiOrder.ViewModels;
-using System.Numerics;
 using Microsoft.Maui;
 
 namespace MauiOrder.Views;

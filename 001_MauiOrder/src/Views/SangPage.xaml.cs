@@ -8,7 +8,6 @@
  * resets zoom.
  */
 using MauiOrder.ViewModels;
-using System.Numerics;
 using System.Runtime.CompilerServices;
 
 namespace MauiOrder.Views;
