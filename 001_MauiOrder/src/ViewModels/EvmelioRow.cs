@@ -130,7 +130,7 @@ public partial class EvmelioRow : ObservableObject
                     // The lambda keeps this local array, so each stream the image source opens is
                     // a fresh MemoryStream over the same bytes, unaffected if NotifyImage clears
                     // the field later.
-                    byte[] captured = (byte[])_imageBytes;
+                    byte[] captured = _imageBytes;
                     return ImageSource.FromStream(() => new MemoryStream(captured));
                 }
                 else

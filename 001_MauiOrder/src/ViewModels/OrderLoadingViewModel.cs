@@ -207,13 +207,11 @@ public partial class OrderLoadingViewModel : BaseViewModel
             if (rows.Length < 5) return;
 
             var tag = rows[1].Split(':');
-            var ut = tag[0];
-            if (ut != "orderLoading") return;
+            if (tag[0] != "orderLoading") return;
 
-            var file = tag[1];
             var nRow = rows[3];
             var data = rows[4];
-            switch (file)
+            switch (tag[1])
             {
                 case "ord": ParseOrder(nRow, data); break;
                 case "invoices": ParseInvoices(nRow, data); break;

@@ -319,8 +319,7 @@ public partial class OrderStorageViewModel : BaseViewModel
         sql += $" where scode = {row.Scode}";
         sql += $" and cno = {row.Sn}";
 
-        var result = Calriren.client?.EXEC("보관위치설정", "sang", sql, "ordestorage:a");
-        if (result == true)
+        if (Calriren.client?.EXEC("보관위치설정", "sang", sql, "ordestorage:a") == true)
             row.Bo = StorageCode;
     }
 

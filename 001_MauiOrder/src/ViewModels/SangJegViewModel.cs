@@ -133,7 +133,7 @@ public partial class SangJegViewModel : BaseViewModel
     /// <summary>
     /// Keeps the last searched text so a not-found reply can name it.
     /// </summary>
-    private string _tmpSerch = "";
+    private string _lastSearch = "";
     /// <summary>
     /// Guards against subscribing OnBarcodeReceived twice.
     /// </summary>
@@ -236,7 +236,7 @@ public partial class SangJegViewModel : BaseViewModel
     private bool SqlSangView(string bar)
     {
         if (string.IsNullOrEmpty(bar)) return false;
-        _tmpSerch = bar;
+        _lastSearch = bar;
         // Doubles single quotes so a quote in the barcode stays inside the string literal.
         string safeBar = bar.Replace("'", "''");
         // Non-numeric text becomes -1, so only the bar match can hit: 8801234 tests scode 8801234
@@ -372,7 +372,7 @@ public partial class SangJegViewModel : BaseViewModel
         int t = Calriren.Int32(cnt);
         string[] row = data.Split(Calriren.cx3);
         // A zero count leaves the previous product on screen and reports the searched text.
-        if (t == 0) { Notify("상품 존재 안함: " + _tmpSerch); return; }
+        if (t == 0) { Notify("상품 존재 안함: " + _lastSearch); return; }
         // Rows are split by Calriren.cx3 and columns by Calriren.cx2; only the segments between the first
         // and last are read as rows, rows with fewer than 15 columns are skipped, and with several
         // rows the last one wins.

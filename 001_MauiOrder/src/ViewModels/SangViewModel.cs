@@ -28,7 +28,6 @@ public partial class SangViewModel : BaseViewModel
     /// becomes "00007".
     /// </summary>
     public string ScodeStr => IScode.ToString("00000");
-    // UpdateZoom 메서드 추가
     public void UpdateZoom(double scale)
     {
         // Scales up to 1.05 count as unzoomed, so small pinch jitter around 1.0 shows no label;
@@ -214,19 +213,19 @@ public partial class SangViewModel : BaseViewModel
             if (f.Length < 15) continue;
             if (Calriren.Int32(f[0]) != IScode) continue;
 
-            SangName                                                = Calriren.CalrirenNull(f[1]);
-            Kug                                                     = Calriren.CalrirenNull(f[2]);
-            Unit                                                    = Calriren.CalrirenNull(f[3]);
-            Jum                                                     = Calriren.CalrirenNull(f[4]);
-            Bar                                                     = Calriren.CalrirenNull(f[5]);
-            Bulk                                                    = Calriren.CalrirenFormat(f[6]);
+            SangName = Calriren.CalrirenNull(f[1]);
+            Kug = Calriren.CalrirenNull(f[2]);
+            Unit = Calriren.CalrirenNull(f[3]);
+            Jum = Calriren.CalrirenNull(f[4]);
+            Bar = Calriren.CalrirenNull(f[5]);
+            Bulk = Calriren.CalrirenFormat(f[6]);
             // Shown as three formatted values, for example "10 × 20 × 30".
-            BkxStr                                                  = $"{Calriren.CalrirenFormat(f[7])} × {Calriren.CalrirenFormat(f[8])} × {Calriren.CalrirenFormat(f[9])}";
-            Weight                                                  = Calriren.CalrirenFormat(f[10]);
-            Bigo                                                    = Calriren.CalrirenNull(f[11]);
-            Cbo                                                     = Calriren.CalrirenNull(f[12]);
-            Cjg                                                     = Calriren.CalrirenFormat(f[13]);
-            Cjj                                                     = Calriren.CalrirenFormat(f[14]);
+            BkxStr = $"{Calriren.CalrirenFormat(f[7])} × {Calriren.CalrirenFormat(f[8])} × {Calriren.CalrirenFormat(f[9])}";
+            Weight = Calriren.CalrirenFormat(f[10]);
+            Bigo = Calriren.CalrirenNull(f[11]);
+            Cbo = Calriren.CalrirenNull(f[12]);
+            Cjg = Calriren.CalrirenFormat(f[13]);
+            Cjj = Calriren.CalrirenFormat(f[14]);
         }
     }
 
@@ -371,7 +370,7 @@ public partial class SangViewModel : BaseViewModel
         // 파일명 파싱: s00007_m001 → scode=7, gu=m001
         var parts = _iImage.Split('_');
         if (parts.Length < 2) return;
-        string scode = (parts[0].Substring(1));   // s 제거
+        string scode = parts[0].Substring(1);   // s 제거
         string gu = parts[1];
 
         BottomMsg = "다운로드 중: " + _iImage;
