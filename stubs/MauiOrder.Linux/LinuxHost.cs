@@ -1,7 +1,7 @@
 /*
  * Stand-in for the platform's application host (the WinUI head's App on Windows): installs the
- * dispatcher and Essentials services, builds the app through 002's MauiProgram.CreateMauiApp,
- * opens its window (1024×768), gives the window, the Shell and each page it shows a handler over
+ * dispatcher and Essentials services, builds the app through MauiOrder.WinUI's
+ * MauiProgram.CreateMauiApp, opens its window (1024×768), gives the window, the Shell and each page it shows a handler over
  * the app's services, lays the shown page out, raises the window's lifecycle (Created/Activated
  * start the app, Deactivated/Stopped put it to sleep), answers alerts and ends when the app quits.
  * The console shows the route after each navigation and every alert.
