@@ -21,7 +21,7 @@ public partial class InvoicePage : ContentPage
         BindingContext = vm;
     }
 
-    protected override async void OnAppearing()
+    protected override void OnAppearing()
     {
         base.OnAppearing();
         _vm.RegisterMsg();

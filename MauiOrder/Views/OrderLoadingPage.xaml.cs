@@ -18,7 +18,7 @@ namespace MauiOrder.Views
             BindingContext = vm;
         }
 
-        protected override async void OnAppearing()
+        protected override void OnAppearing()
         {
             base.OnAppearing();
             _vm.RegisterMsg();
