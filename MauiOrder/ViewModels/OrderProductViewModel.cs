@@ -145,7 +145,7 @@ public partial class OrderProductViewModel : BaseViewModel
     {
         ProductCode = ProductName = ProductKug = ProductUnit = "";
         ProductBar = ProductJum = ProductBulk = ProductBigo = "";
-        ImageSrc  = null!;
+        ImageSrc  = null;
         HasImage  = false;
         NoImage   = true;
     }
@@ -351,7 +351,7 @@ public partial class OrderProductViewModel : BaseViewModel
             return;
         }
 
-        ImageSrc = null!;
+        ImageSrc = null;
         HasImage = false;
         NoImage  = true;
     }
